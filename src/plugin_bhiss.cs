@@ -925,7 +925,7 @@ namespace plugins
                 {
                     dest3.ValorLiquidoNfse = dest3.ValorLiquidoNfse - orig4.ValorCofins;
                 }
-                if (orig4.ValorIssSpecified)
+                if (orig4.ValorInssSpecified)
                 {
                     dest3.ValorLiquidoNfse = dest3.ValorLiquidoNfse - orig4.ValorInss;
                 }
