@@ -385,6 +385,7 @@ namespace nfse_bhiss
     [XmlRoot(Namespace = "http://www.abrasf.org.br/nfse.xsd", IsNullable = false)]
     public class CancelarNfseResposta
     {
+        [XmlElement("Cancelamento", typeof(tcCancelamentoNfse))]
         [XmlElement("ListaMensagemRetorno", typeof(ListaMensagemRetorno))]
         [XmlElement("RetCancelamento", typeof(RetCancelamento))]
         public object Item;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -39,9 +40,8 @@ namespace plugins
         private string NumeroNfse;
         /// <summary>
         /// Per-instance state shared between calls. gsXmlPrefeitura holds the last raw reply;
-        /// gsNumeroNota holds the note number from the last conversion that set one. Neither is
-        /// cleared at the start of a call, so a number from an earlier call on the same instance
-        /// can still be present, and calls on one instance must not overlap.
+        /// gsNumeroNota is cleared when each reply arrives and then holds the note number that
+        /// reply's conversion set, if any. Calls on one instance must not overlap.
         /// </summary>
         private string gsXmlPrefeitura = "";
         private string gsNumeroNota = "";
@@ -165,7 +165,7 @@ namespace plugins
                             lsMensagem = "Não foi retornada mensagem de retorno!";
                         if (lsCorrecao.Trim().Equals(""))
                             lsCorrecao = "Verificar erro encontrado!";
-                        retorno = retorno + "<MensagemRetorno><Codigo>" + lsCodigo + "</Codigo><Mensagem>" + lsMensagem + "</Mensagem><Correcao>" + lsCorrecao + "</Correcao></MensagemRetorno>";
+                        retorno = retorno + "<MensagemRetorno><Codigo>" + SecurityElement.Escape(lsCodigo) + "</Codigo><Mensagem>" + SecurityElement.Escape(lsMensagem) + "</Mensagem><Correcao>" + SecurityElement.Escape(lsCorrecao) + "</Correcao></MensagemRetorno>";
                     }
                     // A ListaMensagemRetorno with no MensagemRetorno inside still produces one
                     // message, with code E99 and the default texts.
@@ -307,6 +307,7 @@ namespace plugins
             // Kept so it can be stored with GravaXmlPrefeituraConsulta once conversion has set
             // gsNumeroNota.
             gsXmlPrefeitura = retorno;
+            gsNumeroNota = "";
 
             l_stTexto = new MemoryStream(512000);
             l_res = Encoding.UTF8.GetBytes(retorno);
@@ -370,6 +371,7 @@ namespace plugins
             retorno = nfseWSService.ConsultarNfsePorRps(CABECALHO, enviarLoteRpsEnvio);
             Log.WriteLine("RESPOSTA\r\n" + retorno);
             gsXmlPrefeitura = retorno;
+            gsNumeroNota = "";
 
             l_stTexto = new MemoryStream(512000);
             l_res = Encoding.UTF8.GetBytes(retorno);
@@ -430,6 +432,7 @@ namespace plugins
             retorno = nfseWSService.ConsultarNfse(CABECALHO, enviarLoteRpsEnvio);
             Log.WriteLine("RESPOSTA\r\n" + retorno);
             gsXmlPrefeitura = retorno;
+            gsNumeroNota = "";
 
             l_stTexto = new MemoryStream(512000);
             l_res = Encoding.UTF8.GetBytes(retorno);
@@ -508,6 +511,7 @@ namespace plugins
             retorno = nfseWSService.CancelarNfse(CABECALHO, enviarLoteRpsEnvio);
             Log.WriteLine("RESPOSTA\r\n" + retorno);
             gsXmlPrefeitura = retorno;
+            gsNumeroNota = "";
 
             l_stTexto = new MemoryStream(512000);
             l_res = Encoding.UTF8.GetBytes(retorno);
@@ -692,7 +696,7 @@ namespace plugins
                 {
                     valores.ValorLiquidoNfse = valores.ValorLiquidoNfse - valoresOrig.ValorCofins;
                 }
-                if (valoresOrig.ValorIssSpecified)
+                if (valoresOrig.ValorInssSpecified)
                 {
                     valores.ValorLiquidoNfse = valores.ValorLiquidoNfse - valoresOrig.ValorInss;
                 }
@@ -978,10 +982,9 @@ namespace plugins
                     nfsetipos.tcDadosTomador orig5 = orig2.Tomador;
                     if (orig5.IdentificacaoTomador != null)
                     {
-                        // The whole IdentificacaoTomador is omitted when the tomador's UF is "EX".
-                        // This reads Tomador.Endereco.Uf before the Endereco null check further
-                        // down, so a tomador with an identification must also have an address.
-                        if (MontaTagEstrangeiro(orig2.Tomador.Endereco.Uf))
+                        // The whole IdentificacaoTomador is omitted when the tomador's UF is "EX";
+                        // a tomador without an address counts as not foreign.
+                        if (MontaTagEstrangeiro(orig2.Tomador.Endereco?.Uf))
                         {
                             dest4.IdentificacaoTomador = new nfse_bhiss.tcIdentificacaoTomador();
                             if (orig5.IdentificacaoTomador.CpfCnpj != null)
@@ -1018,16 +1021,17 @@ namespace plugins
                         if (MontaTagEstrangeiro(orig2.Tomador.Endereco.Uf))
                         {
                             dest4.Endereco.CepSpecified = true;
-                            // An empty or non-numeric CEP is only logged. CepSpecified is already
-                            // true at this point, so Cep keeps its default 0. A numeric CEP loses
-                            // its leading zeros as an int: "01001000" becomes 1001000.
+                            // The hyphen is dropped; an empty or non-numeric CEP is logged and left
+                            // out. A numeric CEP loses its leading zeros as an int: "01001-000"
+                            // becomes 1001000.
                             try
                             {
-                                dest4.Endereco.Cep = Int32.Parse(orig5.Endereco.Cep);
+                                dest4.Endereco.Cep = Int32.Parse(orig5.Endereco.Cep.Replace("-", ""));
                             }
                             catch
                             {
                                 Log.WriteLine("ERRO: CEP do tomador não informado.");
+                                dest4.Endereco.CepSpecified = false;
                             }
                         }
                     }
@@ -1036,7 +1040,7 @@ namespace plugins
                     {
                         dest4.Contato = new nfse_bhiss.tcContato();
                         dest4.Contato.Telefone = orig5.Contato.Telefone;
-                        if (MontaTagEstrangeiro(orig2.Tomador.Endereco.Uf))
+                        if (MontaTagEstrangeiro(orig2.Tomador.Endereco?.Uf))
                         {
                             dest4.Contato.Email = orig5.Contato.Email;
                         }
@@ -1047,15 +1051,15 @@ namespace plugins
                     // If the tomador is in the service municipality but outside the prestador's
                     // municipality, NaturezaOperacao becomes 2. If the tomador is in another
                     // municipality and ISS is retained, the service CodigoMunicipio becomes the
-                    // tomador's and NaturezaOperacao becomes 2. It needs both the tomador Endereco
-                    // and envio.ComplementoLote.DadosPrestador.Endereco to be present.
-                    if (dest4.Endereco.CodigoMunicipio == dest2.CodigoMunicipio)
+                    // tomador's and NaturezaOperacao becomes 2. A tomador without Endereco skips the
+                    // rule; with one, envio.ComplementoLote.DadosPrestador.Endereco must be present.
+                    if (dest4.Endereco != null && dest4.Endereco.CodigoMunicipio == dest2.CodigoMunicipio)
                     {
                         if (dest4.Endereco.CodigoMunicipio != envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio)
                             dest1.NaturezaOperacao = 2;
                     }
                     else
-                        if (dest4.Endereco.CodigoMunicipio != dest2.CodigoMunicipio)
+                        if (dest4.Endereco != null && dest4.Endereco.CodigoMunicipio != dest2.CodigoMunicipio)
                     {
                         // IssRetido is an sbyte, and sbyte.Equals(object) returns false for a
                         // boxed int. The cast to sbyte is what lets a value of 1 match here.
@@ -1091,6 +1095,16 @@ namespace plugins
                 dest.Items[1] = DateTime.Now;
                 dest.ItemsElementName[2] = nfsetipos.ItemsChoiceType3.Protocolo;
                 dest.Items[2] = orig.Protocolo;
+            }
+            // A refused lote also carries the service's messages, without the RPS identification.
+            if (orig.Item.GetType() == typeof(nfse_bhiss.ListaMensagemRetornoLote))
+            {
+                nfsetipos.ListaMensagemRetorno lista = new nfsetipos.ListaMensagemRetorno();
+                ConverteListaMensagemRetornoLoteParaMsgRetorno((nfse_bhiss.ListaMensagemRetornoLote)orig.Item, lista);
+                Array.Resize(ref dest.Items, 4);
+                Array.Resize(ref dest.ItemsElementName, 4);
+                dest.ItemsElementName[3] = nfsetipos.ItemsChoiceType3.ListaMensagemRetorno;
+                dest.Items[3] = lista;
             }
             return dest;
 
@@ -1251,7 +1265,6 @@ namespace plugins
             if (FunGenericas.BuscaComplementosConfigurador(dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Cnpj, "formataNumero") == "nao") dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
             else
                 dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = FormataNumero(orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
-            dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio;
             // The service expects the cancellation code in its string form.
             dest.Pedido.InfPedidoCancelamento.CodigoCancelamento = orig.Pedido.InfPedidoCancelamento.CodigoCancelamento.ToString();
@@ -1271,7 +1284,7 @@ namespace plugins
                 (orig.Item.GetType() == typeof(nfse_bhiss.RetCancelamento))
                 )
             {
-                nfse_bhiss.RetCancelamento a1 = ((nfse_bhiss.RetCancelamento)orig.Item);
+                nfse_bhiss.RetCancelamento a1 = orig.Item as nfse_bhiss.RetCancelamento ?? new nfse_bhiss.RetCancelamento { NfseCancelamento = new[] { (nfse_bhiss.tcCancelamentoNfse)orig.Item } };
                 nfsetipos.RetCancelamento a2 = new nfsetipos.RetCancelamento();
                 a2.NfseCancelamento = new nfsetipos.tcCancelamentoNfse[1];
                 a2.NfseCancelamento[0] = new nfsetipos.tcCancelamentoNfse();

@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
 using nfsecomum;
@@ -53,6 +55,29 @@ namespace plugin_bhiss.Tests
             Int32 porta = ((IPEndPoint)ouvinte.LocalEndpoint).Port;
             ouvinte.Stop();
             return "http://127.0.0.1:" + porta + "/";
+        }
+
+        /// <summary>
+        /// Uma prefeitura que responde uma só vez à operacao, com o outputXML dado.
+        /// </summary>
+        protected static String RespondeUmaVez(String operacao, String saida)
+        {
+            String endereco = UrlLivre();
+            HttpListener ouvinte = new HttpListener();
+            ouvinte.Prefixes.Add(endereco);
+            ouvinte.Start();
+            ouvinte.BeginGetContext(resultado =>
+            {
+                HttpListenerContext contexto = ouvinte.EndGetContext(resultado);
+                byte[] corpo = Encoding.UTF8.GetBytes("<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><ws:" + operacao + "Response xmlns:ws=\"http://ws.bhiss.pbh.gov.br\"><outputXML>"
+                    + SecurityElement.Escape(saida) + "</outputXML></ws:" + operacao + "Response></soap:Body></soap:Envelope>");
+                contexto.Response.ContentType = "text/xml; charset=utf-8";
+                contexto.Response.ContentLength64 = corpo.Length;
+                contexto.Response.OutputStream.Write(corpo, 0, corpo.Length);
+                contexto.Response.Close();
+                ouvinte.Close();
+            }, null);
+            return endereco;
         }
 
         /// <summary>

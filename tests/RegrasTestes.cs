@@ -1,8 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Security;
-using System.Text;
 using nfsecomum;
 using Xunit;
 
@@ -13,29 +10,6 @@ namespace plugin_bhiss.Tests
     /// </summary>
     public class RegrasTestes : ComServico
     {
-        /// <summary>
-        /// Uma prefeitura que responde uma só vez, com o outputXML dado.
-        /// </summary>
-        private static String RespondeUmaVez(String saida)
-        {
-            String endereco = UrlLivre();
-            HttpListener ouvinte = new HttpListener();
-            ouvinte.Prefixes.Add(endereco);
-            ouvinte.Start();
-            ouvinte.BeginGetContext(resultado =>
-            {
-                HttpListenerContext contexto = ouvinte.EndGetContext(resultado);
-                byte[] corpo = Encoding.UTF8.GetBytes("<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><ws:GerarNfseResponse xmlns:ws=\"http://ws.bhiss.pbh.gov.br\"><outputXML>"
-                    + SecurityElement.Escape(saida) + "</outputXML></ws:GerarNfseResponse></soap:Body></soap:Envelope>");
-                contexto.Response.ContentType = "text/xml; charset=utf-8";
-                contexto.Response.ContentLength64 = corpo.Length;
-                contexto.Response.OutputStream.Write(corpo, 0, corpo.Length);
-                contexto.Response.Close();
-                ouvinte.Close();
-            }, null);
-            return endereco;
-        }
-
         /// <summary>
         /// Consulta a NFS-e do RPS e devolve o que a prefeitura respondeu: a NFS-e com os valores
         /// do RPS como o plug-in os enviou.
@@ -59,7 +33,13 @@ namespace plugin_bhiss.Tests
             Assert.Equal("Elemento InfRps sem assinatura.", Valor(resposta, "Mensagem"));
             Assert.Null(Valor(resposta, "Protocolo"));
 
-            String vazia = RespondeUmaVez("<GerarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>"
+            // Texto com & e < volta escapado.
+            String especial = RespondeUmaVez("GerarNfse", "<GerarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno>"
+                + "<Codigo>E10</Codigo><Mensagem>Valor &lt; 0 &amp; inválido</Mensagem><Correcao>Informe um valor</Correcao></MensagemRetorno></ListaMensagemRetorno></GerarNfseResposta>");
+            plugin.BeltaroEnviarLoteRps(Lote(), especial, certificado, ref resposta);
+            Assert.Equal("Valor < 0 & inválido", Valor(resposta, "Mensagem"));
+
+            String vazia = RespondeUmaVez("GerarNfse", "<GerarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno>"
                 + "<MensagemRetorno><Codigo> </Codigo><Mensagem></Mensagem><Correcao></Correcao></MensagemRetorno></ListaMensagemRetorno></GerarNfseResposta>");
             plugin.BeltaroEnviarLoteRpsSincrono(Lote(), vazia, certificado, 3, 0, ref resposta);
             Assert.Equal("<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">"
