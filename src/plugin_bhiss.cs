@@ -810,242 +810,242 @@ namespace plugins
             {
                 dest.LoteRps.ListaRps[j] = new nfse_bhiss.tcRps();
                 dest.LoteRps.ListaRps[j].InfRps = new nfse_bhiss.tcInfRps();
-                nfse_bhiss.tcInfRps dest1 = dest.LoteRps.ListaRps[j].InfRps;
-                nfsetipos.tcInfRps orig1 = orig.LoteRps.ListaRps[j].InfDeclaracaoPrestacaoServico.Rps;
-                nfsetipos.tcInfDeclaracaoPrestacaoServico orig2 = orig.LoteRps.ListaRps[j].InfDeclaracaoPrestacaoServico;
-                dest1.Servico = new nfse_bhiss.tcDadosServico();
-                nfse_bhiss.tcDadosServico dest2 = dest1.Servico;
-                nfsetipos.tcDadosServico orig3 = orig2.Servico;
+                nfse_bhiss.tcInfRps infRps = dest.LoteRps.ListaRps[j].InfRps;
+                nfsetipos.tcInfRps rpsOrig = orig.LoteRps.ListaRps[j].InfDeclaracaoPrestacaoServico.Rps;
+                nfsetipos.tcInfDeclaracaoPrestacaoServico declaracao = orig.LoteRps.ListaRps[j].InfDeclaracaoPrestacaoServico;
+                infRps.Servico = new nfse_bhiss.tcDadosServico();
+                nfse_bhiss.tcDadosServico servico = infRps.Servico;
+                nfsetipos.tcDadosServico servicoOrig = declaracao.Servico;
 
-                dest1.Id = orig1.Id;
-                dest1.IdentificacaoRps = new nfse_bhiss.tcIdentificacaoRps();
-                dest1.IdentificacaoRps.Numero = orig1.IdentificacaoRps.Numero;
-                dest1.IdentificacaoRps.Serie = orig1.IdentificacaoRps.Serie;
-                dest1.IdentificacaoRps.Tipo = orig1.IdentificacaoRps.Tipo;
-                dest1.DataEmissao = orig1.DataEmissao;
+                infRps.Id = rpsOrig.Id;
+                infRps.IdentificacaoRps = new nfse_bhiss.tcIdentificacaoRps();
+                infRps.IdentificacaoRps.Numero = rpsOrig.IdentificacaoRps.Numero;
+                infRps.IdentificacaoRps.Serie = rpsOrig.IdentificacaoRps.Serie;
+                infRps.IdentificacaoRps.Tipo = rpsOrig.IdentificacaoRps.Tipo;
+                infRps.DataEmissao = rpsOrig.DataEmissao;
                 // Maps host ExigibilidadeISS to NaturezaOperacao: 1 and 4 give 1, 2 and 3 give 3,
                 // 5 gives 4, 6 gives 5, 7 gives 6. Any other value leaves NaturezaOperacao at its
                 // default. The municipality rule further down can still replace the result with 2.
-                switch (orig3.ExigibilidadeISS)
+                switch (servicoOrig.ExigibilidadeISS)
                 {
                     case 1:
                     case 4:
-                        dest1.NaturezaOperacao = 1;
+                        infRps.NaturezaOperacao = 1;
                         break;
                     case 2:
                     case 3:
-                        dest1.NaturezaOperacao = 3;
+                        infRps.NaturezaOperacao = 3;
                         break;
                     case 5:
-                        dest1.NaturezaOperacao = 4;
+                        infRps.NaturezaOperacao = 4;
                         break;
                     case 6:
-                        dest1.NaturezaOperacao = 5;
+                        infRps.NaturezaOperacao = 5;
                         break;
                     case 7:
-                        dest1.NaturezaOperacao = 6;
+                        infRps.NaturezaOperacao = 6;
                         break;
                 }
-                dest1.RegimeEspecialTributacaoSpecified = orig2.RegimeEspecialTributacaoSpecified;
-                dest1.RegimeEspecialTributacao = orig2.RegimeEspecialTributacao;
-                dest1.OptanteSimplesNacional = orig2.OptanteSimplesNacional;
-                dest1.IncentivadorCultural = orig2.IncentivoFiscal;
-                dest1.Status = orig1.Status;
+                infRps.RegimeEspecialTributacaoSpecified = declaracao.RegimeEspecialTributacaoSpecified;
+                infRps.RegimeEspecialTributacao = declaracao.RegimeEspecialTributacao;
+                infRps.OptanteSimplesNacional = declaracao.OptanteSimplesNacional;
+                infRps.IncentivadorCultural = declaracao.IncentivoFiscal;
+                infRps.Status = rpsOrig.Status;
 
-                if (orig1.RpsSubstituido != null)
+                if (rpsOrig.RpsSubstituido != null)
                 {
-                    dest1.RpsSubstituido = new nfse_bhiss.tcIdentificacaoRps();
-                    dest1.RpsSubstituido.Numero = orig1.RpsSubstituido.Numero;
-                    dest1.RpsSubstituido.Serie = orig1.RpsSubstituido.Serie;
-                    dest1.RpsSubstituido.Tipo = orig1.RpsSubstituido.Tipo;
+                    infRps.RpsSubstituido = new nfse_bhiss.tcIdentificacaoRps();
+                    infRps.RpsSubstituido.Numero = rpsOrig.RpsSubstituido.Numero;
+                    infRps.RpsSubstituido.Serie = rpsOrig.RpsSubstituido.Serie;
+                    infRps.RpsSubstituido.Tipo = rpsOrig.RpsSubstituido.Tipo;
                 }
 
-                dest2.Valores = new nfse_bhiss.tcValores();
-                nfse_bhiss.tcValores dest3 = dest2.Valores;
-                nfsetipos.tcValoresDeclaracaoServico orig4 = orig3.Valores;
-                dest3.ValorServicos = orig4.ValorServicos;
-                dest3.ValorDeducoes = orig4.ValorDeducoes;
-                dest3.ValorDeducoesSpecified = orig4.ValorDeducoesSpecified;
-                dest3.ValorPis = orig4.ValorPis;
-                dest3.ValorPisSpecified = orig4.ValorPisSpecified;
-                dest3.ValorCofins = orig4.ValorCofins;
-                dest3.ValorCofinsSpecified = orig4.ValorCofinsSpecified;
-                dest3.ValorInss = orig4.ValorInss;
-                dest3.ValorInssSpecified = orig4.ValorInssSpecified;
-                dest3.ValorIr = orig4.ValorIr;
-                dest3.ValorIrSpecified = orig4.ValorIrSpecified;
-                dest3.ValorCsll = orig4.ValorCsll;
-                dest3.ValorCsllSpecified = orig4.ValorCsllSpecified;
+                servico.Valores = new nfse_bhiss.tcValores();
+                nfse_bhiss.tcValores valores = servico.Valores;
+                nfsetipos.tcValoresDeclaracaoServico valoresOrig = servicoOrig.Valores;
+                valores.ValorServicos = valoresOrig.ValorServicos;
+                valores.ValorDeducoes = valoresOrig.ValorDeducoes;
+                valores.ValorDeducoesSpecified = valoresOrig.ValorDeducoesSpecified;
+                valores.ValorPis = valoresOrig.ValorPis;
+                valores.ValorPisSpecified = valoresOrig.ValorPisSpecified;
+                valores.ValorCofins = valoresOrig.ValorCofins;
+                valores.ValorCofinsSpecified = valoresOrig.ValorCofinsSpecified;
+                valores.ValorInss = valoresOrig.ValorInss;
+                valores.ValorInssSpecified = valoresOrig.ValorInssSpecified;
+                valores.ValorIr = valoresOrig.ValorIr;
+                valores.ValorIrSpecified = valoresOrig.ValorIrSpecified;
+                valores.ValorCsll = valoresOrig.ValorCsll;
+                valores.ValorCsllSpecified = valoresOrig.ValorCsllSpecified;
 
-                dest2.Valores.IssRetido = orig3.IssRetido;
-                dest3.ValorIss = orig4.ValorIss;
-                dest3.ValorIssSpecified = orig4.ValorIssSpecified;
-                dest3.OutrasRetencoes = orig4.OutrasRetencoes;
-                dest3.OutrasRetencoesSpecified = orig4.OutrasRetencoesSpecified;
+                servico.Valores.IssRetido = servicoOrig.IssRetido;
+                valores.ValorIss = valoresOrig.ValorIss;
+                valores.ValorIssSpecified = valoresOrig.ValorIssSpecified;
+                valores.OutrasRetencoes = valoresOrig.OutrasRetencoes;
+                valores.OutrasRetencoesSpecified = valoresOrig.OutrasRetencoesSpecified;
 
-                dest3.BaseCalculoSpecified = true; // conforme orientado no NT005_-_CTM
+                valores.BaseCalculoSpecified = true; // conforme orientado no NT005_-_CTM
                                                    // vamos recalcular base de cálculo, antes do calculo do ISS
-                dest3.BaseCalculo = orig4.ValorServicos;
+                valores.BaseCalculo = valoresOrig.ValorServicos;
 
                 // Example: ValorServicos 1000 with ValorDeducoes 100 and DescontoIncondicionado
                 // 50, both flagged specified, gives BaseCalculo 1000 - 100 - 50 = 850.
                 // DescontoCondicionado does not reduce the base.
-                if (orig4.ValorDeducoesSpecified)
+                if (valoresOrig.ValorDeducoesSpecified)
                 {
-                    dest3.BaseCalculo = dest3.BaseCalculo - orig4.ValorDeducoes;
+                    valores.BaseCalculo = valores.BaseCalculo - valoresOrig.ValorDeducoes;
                 }
-                if (orig4.DescontoIncondicionadoSpecified)
+                if (valoresOrig.DescontoIncondicionadoSpecified)
                 {
-                    dest3.BaseCalculo = dest3.BaseCalculo - orig4.DescontoIncondicionado;
+                    valores.BaseCalculo = valores.BaseCalculo - valoresOrig.DescontoIncondicionado;
                 }
                 // The host aliquot is on a scale 100 times the one the service receives, so 5 is
                 // sent as 0.05.
-                dest3.Aliquota = orig4.Aliquota / 100;
-                dest3.AliquotaSpecified = orig4.AliquotaSpecified;
+                valores.Aliquota = valoresOrig.Aliquota / 100;
+                valores.AliquotaSpecified = valoresOrig.AliquotaSpecified;
                 // ValorIssRetido takes ValorIss only when ISS is retained (IssRetido 1). Otherwise
                 // it is 0 and flagged unspecified, so the serializer omits it and the net value
                 // below subtracts nothing for ISS.
-                if (orig3.IssRetido == 1)
+                if (servicoOrig.IssRetido == 1)
                 {
-                    dest3.ValorIssRetidoSpecified = true;
-                    dest3.ValorIssRetido = dest3.ValorIss;
+                    valores.ValorIssRetidoSpecified = true;
+                    valores.ValorIssRetido = valores.ValorIss;
                 }
                 else
                 {
-                    dest3.ValorIssRetidoSpecified = false;
-                    dest3.ValorIssRetido = 0;
+                    valores.ValorIssRetidoSpecified = false;
+                    valores.ValorIssRetido = 0;
                 }
-                dest3.ValorLiquidoNfseSpecified = true; // ValorLiquidoNfse tem que ser informado
+                valores.ValorLiquidoNfseSpecified = true; // ValorLiquidoNfse tem que ser informado
                 // The net value starts from ValorServicos, not BaseCalculo, so ValorDeducoes is
                 // never subtracted here, while both discounts are. Example: ValorServicos 1000,
                 // IssRetido 1 with ValorIss 50, PIS 6.50 and COFINS 30 specified, all other
                 // retentions and discounts zero: 1000 - 50 - 6.50 - 30 = 913.50.
-                dest3.ValorLiquidoNfse = (orig4.ValorServicos - dest3.ValorIssRetido);
-                if (orig4.ValorPisSpecified)
+                valores.ValorLiquidoNfse = (valoresOrig.ValorServicos - valores.ValorIssRetido);
+                if (valoresOrig.ValorPisSpecified)
                 {
-                    dest3.ValorLiquidoNfse = dest3.ValorLiquidoNfse - orig4.ValorPis;
+                    valores.ValorLiquidoNfse = valores.ValorLiquidoNfse - valoresOrig.ValorPis;
                 }
-                if (orig4.ValorCofinsSpecified)
+                if (valoresOrig.ValorCofinsSpecified)
                 {
-                    dest3.ValorLiquidoNfse = dest3.ValorLiquidoNfse - orig4.ValorCofins;
+                    valores.ValorLiquidoNfse = valores.ValorLiquidoNfse - valoresOrig.ValorCofins;
                 }
-                if (orig4.ValorInssSpecified)
+                if (valoresOrig.ValorInssSpecified)
                 {
-                    dest3.ValorLiquidoNfse = dest3.ValorLiquidoNfse - orig4.ValorInss;
+                    valores.ValorLiquidoNfse = valores.ValorLiquidoNfse - valoresOrig.ValorInss;
                 }
-                if (orig4.ValorIrSpecified)
+                if (valoresOrig.ValorIrSpecified)
                 {
-                    dest3.ValorLiquidoNfse = dest3.ValorLiquidoNfse - orig4.ValorIr;
+                    valores.ValorLiquidoNfse = valores.ValorLiquidoNfse - valoresOrig.ValorIr;
                 }
-                if (orig4.ValorCsllSpecified)
+                if (valoresOrig.ValorCsllSpecified)
                 {
-                    dest3.ValorLiquidoNfse = dest3.ValorLiquidoNfse - orig4.ValorCsll;
+                    valores.ValorLiquidoNfse = valores.ValorLiquidoNfse - valoresOrig.ValorCsll;
                 }
-                if (orig4.OutrasRetencoesSpecified)
+                if (valoresOrig.OutrasRetencoesSpecified)
                 {
-                    dest3.ValorLiquidoNfse = dest3.ValorLiquidoNfse - orig4.OutrasRetencoes;
+                    valores.ValorLiquidoNfse = valores.ValorLiquidoNfse - valoresOrig.OutrasRetencoes;
                 }
-                if (orig4.DescontoIncondicionadoSpecified)
+                if (valoresOrig.DescontoIncondicionadoSpecified)
                 {
-                    dest3.ValorLiquidoNfse = dest3.ValorLiquidoNfse - orig4.DescontoIncondicionado;
+                    valores.ValorLiquidoNfse = valores.ValorLiquidoNfse - valoresOrig.DescontoIncondicionado;
                 }
-                if (orig4.DescontoCondicionadoSpecified)
+                if (valoresOrig.DescontoCondicionadoSpecified)
                 {
-                    dest3.ValorLiquidoNfse = dest3.ValorLiquidoNfse - orig4.DescontoCondicionado;
+                    valores.ValorLiquidoNfse = valores.ValorLiquidoNfse - valoresOrig.DescontoCondicionado;
                 }
 
-                dest3.DescontoCondicionado = orig4.DescontoCondicionado;
-                dest3.DescontoCondicionadoSpecified = orig4.DescontoCondicionadoSpecified;
-                dest3.DescontoIncondicionado = orig4.DescontoIncondicionado;
-                dest3.DescontoIncondicionadoSpecified = orig4.DescontoIncondicionadoSpecified;
+                valores.DescontoCondicionado = valoresOrig.DescontoCondicionado;
+                valores.DescontoCondicionadoSpecified = valoresOrig.DescontoCondicionadoSpecified;
+                valores.DescontoIncondicionado = valoresOrig.DescontoIncondicionado;
+                valores.DescontoIncondicionadoSpecified = valoresOrig.DescontoIncondicionadoSpecified;
 
                 //incorporar item do codigo fiscal(LC116)
-                dest2.ItemListaServico = orig3.ItemListaServico;
+                servico.ItemListaServico = servicoOrig.ItemListaServico;
 
-                dest2.CodigoCnaeSpecified = orig3.CodigoCnaeSpecified;
-                dest2.CodigoCnae = orig3.CodigoCnae;
+                servico.CodigoCnaeSpecified = servicoOrig.CodigoCnaeSpecified;
+                servico.CodigoCnae = servicoOrig.CodigoCnae;
 
-                dest2.CodigoTributacaoMunicipio = orig3.CodigoTributacaoMunicipio;
-                dest2.Discriminacao = orig3.Discriminacao;
-                dest2.CodigoMunicipio = orig3.CodigoMunicipio;
+                servico.CodigoTributacaoMunicipio = servicoOrig.CodigoTributacaoMunicipio;
+                servico.Discriminacao = servicoOrig.Discriminacao;
+                servico.CodigoMunicipio = servicoOrig.CodigoMunicipio;
 
-                dest1.Prestador = new nfse_bhiss.tcIdentificacaoPrestador();
-                dest1.Prestador.Cnpj = orig2.Prestador.CpfCnpj.Item;
-                dest1.Prestador.InscricaoMunicipal = orig2.Prestador.InscricaoMunicipal;
+                infRps.Prestador = new nfse_bhiss.tcIdentificacaoPrestador();
+                infRps.Prestador.Cnpj = declaracao.Prestador.CpfCnpj.Item;
+                infRps.Prestador.InscricaoMunicipal = declaracao.Prestador.InscricaoMunicipal;
 
                 // Without a tomador, the municipality rule below is skipped and NaturezaOperacao
                 // stays as the switch set it.
-                if (orig2.Tomador != null)
+                if (declaracao.Tomador != null)
                 {
-                    dest1.Tomador = new nfse_bhiss.tcDadosTomador();
-                    nfse_bhiss.tcDadosTomador dest4 = dest1.Tomador;
-                    nfsetipos.tcDadosTomador orig5 = orig2.Tomador;
-                    if (orig5.IdentificacaoTomador != null)
+                    infRps.Tomador = new nfse_bhiss.tcDadosTomador();
+                    nfse_bhiss.tcDadosTomador tomador = infRps.Tomador;
+                    nfsetipos.tcDadosTomador tomadorOrig = declaracao.Tomador;
+                    if (tomadorOrig.IdentificacaoTomador != null)
                     {
                         // The whole IdentificacaoTomador is omitted when the tomador's UF is "EX";
                         // a tomador without an address counts as not foreign.
-                        if (MontaTagEstrangeiro(orig2.Tomador.Endereco?.Uf))
+                        if (MontaTagEstrangeiro(declaracao.Tomador.Endereco?.Uf))
                         {
-                            dest4.IdentificacaoTomador = new nfse_bhiss.tcIdentificacaoTomador();
-                            if (orig5.IdentificacaoTomador.CpfCnpj != null)
+                            tomador.IdentificacaoTomador = new nfse_bhiss.tcIdentificacaoTomador();
+                            if (tomadorOrig.IdentificacaoTomador.CpfCnpj != null)
                             {
-                                dest4.IdentificacaoTomador.CpfCnpj = new nfse_bhiss.tcCpfCnpj();
-                                if (orig5.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cpf)
+                                tomador.IdentificacaoTomador.CpfCnpj = new nfse_bhiss.tcCpfCnpj();
+                                if (tomadorOrig.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cpf)
                                 {
-                                    dest4.IdentificacaoTomador.CpfCnpj.ItemElementName
+                                    tomador.IdentificacaoTomador.CpfCnpj.ItemElementName
                                         = nfse_bhiss.ItemChoiceType.Cpf;
                                 }
                                 else
                                 {
-                                    dest4.IdentificacaoTomador.CpfCnpj.ItemElementName
+                                    tomador.IdentificacaoTomador.CpfCnpj.ItemElementName
                                         = nfse_bhiss.ItemChoiceType.Cnpj;
                                 }
-                                dest4.IdentificacaoTomador.CpfCnpj.Item = orig5.IdentificacaoTomador.CpfCnpj.Item;
+                                tomador.IdentificacaoTomador.CpfCnpj.Item = tomadorOrig.IdentificacaoTomador.CpfCnpj.Item;
                             }
-                            dest4.IdentificacaoTomador.InscricaoMunicipal = orig5.IdentificacaoTomador.InscricaoMunicipal;
+                            tomador.IdentificacaoTomador.InscricaoMunicipal = tomadorOrig.IdentificacaoTomador.InscricaoMunicipal;
                         }
                     }
-                    dest4.RazaoSocial = orig5.RazaoSocial;
+                    tomador.RazaoSocial = tomadorOrig.RazaoSocial;
 
-                    if (orig5.Endereco != null)
+                    if (tomadorOrig.Endereco != null)
                     {
-                        dest4.Endereco = new nfse_bhiss.tcEndereco();
-                        dest4.Endereco.Endereco = orig5.Endereco.Endereco;
-                        dest4.Endereco.Numero = orig5.Endereco.Numero;
-                        dest4.Endereco.Complemento = orig5.Endereco.Complemento;
-                        dest4.Endereco.Bairro = orig5.Endereco.Bairro;
-                        dest4.Endereco.CodigoMunicipioSpecified = orig5.Endereco.CodigoMunicipioSpecified;
-                        dest4.Endereco.CodigoMunicipio = orig5.Endereco.CodigoMunicipio;
-                        dest4.Endereco.Uf = orig5.Endereco.Uf;
+                        tomador.Endereco = new nfse_bhiss.tcEndereco();
+                        tomador.Endereco.Endereco = tomadorOrig.Endereco.Endereco;
+                        tomador.Endereco.Numero = tomadorOrig.Endereco.Numero;
+                        tomador.Endereco.Complemento = tomadorOrig.Endereco.Complemento;
+                        tomador.Endereco.Bairro = tomadorOrig.Endereco.Bairro;
+                        tomador.Endereco.CodigoMunicipioSpecified = tomadorOrig.Endereco.CodigoMunicipioSpecified;
+                        tomador.Endereco.CodigoMunicipio = tomadorOrig.Endereco.CodigoMunicipio;
+                        tomador.Endereco.Uf = tomadorOrig.Endereco.Uf;
 
-                        if (MontaTagEstrangeiro(orig2.Tomador.Endereco.Uf))
+                        if (MontaTagEstrangeiro(declaracao.Tomador.Endereco.Uf))
                         {
-                            dest4.Endereco.CepSpecified = true;
+                            tomador.Endereco.CepSpecified = true;
                             // The hyphen is dropped; an empty or non-numeric CEP is logged and left
                             // out. A numeric CEP loses its leading zeros as an int: "01001-000"
                             // becomes 1001000.
                             try
                             {
-                                dest4.Endereco.Cep = Int32.Parse(orig5.Endereco.Cep.Replace("-", ""));
+                                tomador.Endereco.Cep = Int32.Parse(tomadorOrig.Endereco.Cep.Replace("-", ""));
                             }
                             catch
                             {
                                 Log.WriteLine("ERRO: CEP do tomador não informado.");
-                                dest4.Endereco.CepSpecified = false;
+                                tomador.Endereco.CepSpecified = false;
                             }
                         }
                     }
 
-                    if (orig5.Contato != null)
+                    if (tomadorOrig.Contato != null)
                     {
-                        dest4.Contato = new nfse_bhiss.tcContato();
-                        dest4.Contato.Telefone = orig5.Contato.Telefone;
-                        if (MontaTagEstrangeiro(orig2.Tomador.Endereco?.Uf))
+                        tomador.Contato = new nfse_bhiss.tcContato();
+                        tomador.Contato.Telefone = tomadorOrig.Contato.Telefone;
+                        if (MontaTagEstrangeiro(declaracao.Tomador.Endereco?.Uf))
                         {
-                            dest4.Contato.Email = orig5.Contato.Email;
+                            tomador.Contato.Email = tomadorOrig.Contato.Email;
                         }
                     }
-                    dest1.IntermediarioServico = null;
+                    infRps.IntermediarioServico = null;
 
                     // This block runs after the ExigibilidadeISS switch and overrides its result.
                     // If the tomador is in the service municipality but outside the prestador's
@@ -1053,20 +1053,20 @@ namespace plugins
                     // municipality and ISS is retained, the service CodigoMunicipio becomes the
                     // tomador's and NaturezaOperacao becomes 2. A tomador without Endereco skips the
                     // rule; with one, envio.ComplementoLote.DadosPrestador.Endereco must be present.
-                    if (dest4.Endereco != null && dest4.Endereco.CodigoMunicipio == dest2.CodigoMunicipio)
+                    if (tomador.Endereco != null && tomador.Endereco.CodigoMunicipio == servico.CodigoMunicipio)
                     {
-                        if (dest4.Endereco.CodigoMunicipio != envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio)
-                            dest1.NaturezaOperacao = 2;
+                        if (tomador.Endereco.CodigoMunicipio != envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio)
+                            infRps.NaturezaOperacao = 2;
                     }
                     else
-                        if (dest4.Endereco != null && dest4.Endereco.CodigoMunicipio != dest2.CodigoMunicipio)
+                        if (tomador.Endereco != null && tomador.Endereco.CodigoMunicipio != servico.CodigoMunicipio)
                     {
                         // IssRetido is an sbyte, and sbyte.Equals(object) returns false for a
                         // boxed int. The cast to sbyte is what lets a value of 1 match here.
-                        if (dest3.IssRetido.Equals((sbyte)1))
+                        if (valores.IssRetido.Equals((sbyte)1))
                         {
-                            dest2.CodigoMunicipio = dest4.Endereco.CodigoMunicipio;
-                            dest1.NaturezaOperacao = 2;
+                            servico.CodigoMunicipio = tomador.Endereco.CodigoMunicipio;
+                            infRps.NaturezaOperacao = 2;
                         }
                     }
                 }
