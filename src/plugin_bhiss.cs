@@ -1149,17 +1149,17 @@ namespace plugins
                 // with Situacao and Item at their defaults.
                 dest.Situacao = 4; // PROCESSADO COM SUCESSO
                 dest.Item = new nfsetipos.ConsultarLoteRpsRespostaListaNfse();
-                nfsetipos.tcCompNfse[] a1 = new nfsetipos.tcCompNfse[1];
-                a1[0] = new nfsetipos.tcCompNfse();
-                nfse_bhiss.ConsultarLoteRpsRespostaListaNfse a2 = (nfse_bhiss.ConsultarLoteRpsRespostaListaNfse)(orig.Item);
-                a1[0].Nfse = new nfsetipos.tcNfse();
+                nfsetipos.tcCompNfse[] compNfse = new nfsetipos.tcCompNfse[1];
+                compNfse[0] = new nfsetipos.tcCompNfse();
+                nfse_bhiss.ConsultarLoteRpsRespostaListaNfse listaNfseOrig = (nfse_bhiss.ConsultarLoteRpsRespostaListaNfse)(orig.Item);
+                compNfse[0].Nfse = new nfsetipos.tcNfse();
                 // The converted NFS-e is always labelled versao "2.00".
-                a1[0].Nfse.versao = "2.00";
-                a1[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                nfse_bhiss.tcInfNfse a3 = a2.CompNfse[0].Nfse.InfNfse;
-                nfsetipos.tcInfNfse a4 = a1[0].Nfse.InfNfse;
-                this.ConverteNfse(a3, a4);
-                ((nfsetipos.ConsultarLoteRpsRespostaListaNfse)(dest.Item)).CompNfse = a1;
+                compNfse[0].Nfse.versao = "2.00";
+                compNfse[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                nfse_bhiss.tcInfNfse infNfseOrig = listaNfseOrig.CompNfse[0].Nfse.InfNfse;
+                nfsetipos.tcInfNfse infNfse = compNfse[0].Nfse.InfNfse;
+                this.ConverteNfse(infNfseOrig, infNfse);
+                ((nfsetipos.ConsultarLoteRpsRespostaListaNfse)(dest.Item)).CompNfse = compNfse;
             }
 
             return dest;
@@ -1197,13 +1197,13 @@ namespace plugins
             }
             if (orig.Item.GetType() == typeof(nfse_bhiss.tcCompNfse))
             {
-                nfsetipos.tcCompNfse a1 = new nfsetipos.tcCompNfse();
-                a1.Nfse = new nfsetipos.tcNfse();
-                a1.Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                nfse_bhiss.tcInfNfse a3 = ((nfse_bhiss.tcCompNfse)(orig.Item)).Nfse.InfNfse;
-                nfsetipos.tcInfNfse a4 = a1.Nfse.InfNfse;
-                this.ConverteNfse(a3, a4);
-                dest.Item = a1;
+                nfsetipos.tcCompNfse compNfse = new nfsetipos.tcCompNfse();
+                compNfse.Nfse = new nfsetipos.tcNfse();
+                compNfse.Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                nfse_bhiss.tcInfNfse infNfseOrig = ((nfse_bhiss.tcCompNfse)(orig.Item)).Nfse.InfNfse;
+                nfsetipos.tcInfNfse infNfse = compNfse.Nfse.InfNfse;
+                this.ConverteNfse(infNfseOrig, infNfse);
+                dest.Item = compNfse;
             }
             return dest;
         }
@@ -1236,16 +1236,16 @@ namespace plugins
             if (orig.Item.GetType() == typeof(nfse_bhiss.ConsultarNfseRespostaListaNfse))
             {
                 dest.Item = new nfsetipos.ConsultarNfseFaixaRespostaListaNfse();
-                nfsetipos.tcCompNfse[] a1 = new nfsetipos.tcCompNfse[1];
-                a1[0] = new nfsetipos.tcCompNfse();
-                nfse_bhiss.ConsultarNfseRespostaListaNfse a2 = (nfse_bhiss.ConsultarNfseRespostaListaNfse)(orig.Item);
-                a1[0].Nfse = new nfsetipos.tcNfse();
-                a1[0].Nfse.versao = "2.00";
-                a1[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                nfse_bhiss.tcInfNfse a3 = a2.CompNfse.Nfse.InfNfse;
-                nfsetipos.tcInfNfse a4 = a1[0].Nfse.InfNfse;
-                this.ConverteNfse(a3, a4);
-                ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)(dest.Item)).CompNfse = a1;
+                nfsetipos.tcCompNfse[] compNfse = new nfsetipos.tcCompNfse[1];
+                compNfse[0] = new nfsetipos.tcCompNfse();
+                nfse_bhiss.ConsultarNfseRespostaListaNfse listaNfseOrig = (nfse_bhiss.ConsultarNfseRespostaListaNfse)(orig.Item);
+                compNfse[0].Nfse = new nfsetipos.tcNfse();
+                compNfse[0].Nfse.versao = "2.00";
+                compNfse[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                nfse_bhiss.tcInfNfse infNfseOrig = listaNfseOrig.CompNfse.Nfse.InfNfse;
+                nfsetipos.tcInfNfse infNfse = compNfse[0].Nfse.InfNfse;
+                this.ConverteNfse(infNfseOrig, infNfse);
+                ((nfsetipos.ConsultarNfseFaixaRespostaListaNfse)(dest.Item)).CompNfse = compNfse;
                 return dest;
             }
             return dest;
@@ -1284,36 +1284,36 @@ namespace plugins
                 (orig.Item.GetType() == typeof(nfse_bhiss.RetCancelamento))
                 )
             {
-                nfse_bhiss.RetCancelamento a1 = orig.Item as nfse_bhiss.RetCancelamento ?? new nfse_bhiss.RetCancelamento { NfseCancelamento = new[] { (nfse_bhiss.tcCancelamentoNfse)orig.Item } };
-                nfsetipos.RetCancelamento a2 = new nfsetipos.RetCancelamento();
-                a2.NfseCancelamento = new nfsetipos.tcCancelamentoNfse[1];
-                a2.NfseCancelamento[0] = new nfsetipos.tcCancelamentoNfse();
-                a2.NfseCancelamento[0].versao = a1.NfseCancelamento[0].versao;
+                nfse_bhiss.RetCancelamento retCancelamentoOrig = orig.Item as nfse_bhiss.RetCancelamento ?? new nfse_bhiss.RetCancelamento { NfseCancelamento = new[] { (nfse_bhiss.tcCancelamentoNfse)orig.Item } };
+                nfsetipos.RetCancelamento retCancelamento = new nfsetipos.RetCancelamento();
+                retCancelamento.NfseCancelamento = new nfsetipos.tcCancelamentoNfse[1];
+                retCancelamento.NfseCancelamento[0] = new nfsetipos.tcCancelamentoNfse();
+                retCancelamento.NfseCancelamento[0].versao = retCancelamentoOrig.NfseCancelamento[0].versao;
 
-                nfsetipos.tcConfirmacaoCancelamento a3 = new nfsetipos.tcConfirmacaoCancelamento();
-                nfse_bhiss.tcCancelamentoNfse a4 = a1.NfseCancelamento[0];
-                nfse_bhiss.tcConfirmacaoCancelamento a5 = a4.Confirmacao;
-                a3.Pedido = new nfsetipos.tcPedidoCancelamento();
-                a3.Pedido.InfPedidoCancelamento = new nfsetipos.tcInfPedidoCancelamento();
-                a3.Pedido.InfPedidoCancelamento.Id = a5.Pedido.InfPedidoCancelamento.Id;
+                nfsetipos.tcConfirmacaoCancelamento confirmacao = new nfsetipos.tcConfirmacaoCancelamento();
+                nfse_bhiss.tcCancelamentoNfse cancelamentoOrig = retCancelamentoOrig.NfseCancelamento[0];
+                nfse_bhiss.tcConfirmacaoCancelamento confirmacaoOrig = cancelamentoOrig.Confirmacao;
+                confirmacao.Pedido = new nfsetipos.tcPedidoCancelamento();
+                confirmacao.Pedido.InfPedidoCancelamento = new nfsetipos.tcInfPedidoCancelamento();
+                confirmacao.Pedido.InfPedidoCancelamento.Id = confirmacaoOrig.Pedido.InfPedidoCancelamento.Id;
                 // checked makes a code outside the sbyte range -128..127 throw OverflowException
                 // instead of wrapping. A non-numeric code throws FormatException from Int32.Parse.
-                a3.Pedido.InfPedidoCancelamento.CodigoCancelamento = checked((sbyte)Int32.Parse(a5.Pedido.InfPedidoCancelamento.CodigoCancelamento));
-                a3.Pedido.InfPedidoCancelamento.CodigoCancelamentoSpecified = true;
+                confirmacao.Pedido.InfPedidoCancelamento.CodigoCancelamento = checked((sbyte)Int32.Parse(confirmacaoOrig.Pedido.InfPedidoCancelamento.CodigoCancelamento));
+                confirmacao.Pedido.InfPedidoCancelamento.CodigoCancelamentoSpecified = true;
 
-                a3.Pedido.InfPedidoCancelamento.IdentificacaoNfse = new nfsetipos.tcIdentificacaoNfse();
-                a3.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj = new nfsetipos.tcCpfCnpj();
-                a3.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = nfsetipos.ItemChoiceType.Cnpj;
-                a3.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item = a5.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Cnpj;
-                a3.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal = a5.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal;
-                a3.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio = a5.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio;
-                a3.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = a5.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
+                confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse = new nfsetipos.tcIdentificacaoNfse();
+                confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj = new nfsetipos.tcCpfCnpj();
+                confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = nfsetipos.ItemChoiceType.Cnpj;
+                confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item = confirmacaoOrig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Cnpj;
+                confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal = confirmacaoOrig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal;
+                confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio = confirmacaoOrig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio;
+                confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = confirmacaoOrig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
                 // This value drives GravaXmlPrefeituraCancelamento in BeltaroCancelarNfse. It is
                 // set only when the reply is a cancellation confirmation.
-                gsNumeroNota = a5.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
-                a3.DataHora = a5.DataHora;
-                a2.NfseCancelamento[0].Confirmacao = a3;
-                dest.Item = a2;
+                gsNumeroNota = confirmacaoOrig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero;
+                confirmacao.DataHora = confirmacaoOrig.DataHora;
+                retCancelamento.NfseCancelamento[0].Confirmacao = confirmacao;
+                dest.Item = retCancelamento;
             }
             Log.WriteLine("return dest");
             return dest;
@@ -1441,57 +1441,57 @@ namespace plugins
 
             nfseDest.DeclaracaoPrestacaoServico = new nfsetipos.tcDeclaracaoPrestacaoServico();
             nfseDest.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico = new nfsetipos.tcInfDeclaracaoPrestacaoServico();
-            nfsetipos.tcInfDeclaracaoPrestacaoServico a1 = nfseDest.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico;
-            a1.Rps = new nfsetipos.tcInfRps();
+            nfsetipos.tcInfDeclaracaoPrestacaoServico declaracao = nfseDest.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico;
+            declaracao.Rps = new nfsetipos.tcInfRps();
 
             if (nfseOrig.IdentificacaoRps != null)
             {
-                a1.Rps.IdentificacaoRps = new nfsetipos.tcIdentificacaoRps();
-                a1.Rps.IdentificacaoRps.Numero = nfseOrig.IdentificacaoRps.Numero;
-                a1.Rps.IdentificacaoRps.Serie = nfseOrig.IdentificacaoRps.Serie;
-                a1.Rps.IdentificacaoRps.Tipo = nfseOrig.IdentificacaoRps.Tipo;
+                declaracao.Rps.IdentificacaoRps = new nfsetipos.tcIdentificacaoRps();
+                declaracao.Rps.IdentificacaoRps.Numero = nfseOrig.IdentificacaoRps.Numero;
+                declaracao.Rps.IdentificacaoRps.Serie = nfseOrig.IdentificacaoRps.Serie;
+                declaracao.Rps.IdentificacaoRps.Tipo = nfseOrig.IdentificacaoRps.Tipo;
             }
 
-            a1.Rps.DataEmissao = nfseOrig.DataEmissaoRps;
+            declaracao.Rps.DataEmissao = nfseOrig.DataEmissaoRps;
             // Status is always set to 1 on the converted RPS.
-            a1.Rps.Status = 1;
-            a1.Rps.RpsSubstituido = null;
-            a1.Competencia = nfseOrig.Competencia;
-            a1.Servico = new nfsetipos.tcDadosServico();
-            nfse_bhiss.tcDadosServico a2 = nfseOrig.Servico;
-            nfsetipos.tcDadosServico a3 = a1.Servico;
-            if (a2.Valores != null)
+            declaracao.Rps.Status = 1;
+            declaracao.Rps.RpsSubstituido = null;
+            declaracao.Competencia = nfseOrig.Competencia;
+            declaracao.Servico = new nfsetipos.tcDadosServico();
+            nfse_bhiss.tcDadosServico servicoOrig = nfseOrig.Servico;
+            nfsetipos.tcDadosServico servico = declaracao.Servico;
+            if (servicoOrig.Valores != null)
             {
-                a1.Servico.Valores = new nfsetipos.tcValoresDeclaracaoServico();
-                nfse_bhiss.tcValores a4 = a2.Valores;
-                // a3 is a1.Servico, so a5 is the object created just above. Only ValorServicos is
-                // carried over. Every other amount is flagged unspecified and is left out when the
-                // host response is serialized.
-                nfsetipos.tcValoresDeclaracaoServico a5 = a3.Valores;
-                a5.ValorServicos = a4.ValorServicos;
-                a5.ValorDeducoesSpecified = false;
-                a5.ValorPisSpecified = false;
-                a5.ValorCofinsSpecified = false;
-                a5.ValorInssSpecified = false;
-                a5.ValorIrSpecified = false;
-                a5.ValorCsllSpecified = false;
-                a5.OutrasRetencoesSpecified = false;
-                a5.ValorIssSpecified = false;
-                a5.AliquotaSpecified = false;
-                a5.DescontoIncondicionadoSpecified = false;
-                a5.DescontoCondicionadoSpecified = false;
-                a3.IssRetido = (nfseOrig.Servico.Valores.IssRetido);
+                declaracao.Servico.Valores = new nfsetipos.tcValoresDeclaracaoServico();
+                nfse_bhiss.tcValores valoresOrig = servicoOrig.Valores;
+                // servico is declaracao.Servico, so valores is the object created just above. Only
+                // ValorServicos is carried over. Every other amount is flagged unspecified and is
+                // left out when the host response is serialized.
+                nfsetipos.tcValoresDeclaracaoServico valores = servico.Valores;
+                valores.ValorServicos = valoresOrig.ValorServicos;
+                valores.ValorDeducoesSpecified = false;
+                valores.ValorPisSpecified = false;
+                valores.ValorCofinsSpecified = false;
+                valores.ValorInssSpecified = false;
+                valores.ValorIrSpecified = false;
+                valores.ValorCsllSpecified = false;
+                valores.OutrasRetencoesSpecified = false;
+                valores.ValorIssSpecified = false;
+                valores.AliquotaSpecified = false;
+                valores.DescontoIncondicionadoSpecified = false;
+                valores.DescontoCondicionadoSpecified = false;
+                servico.IssRetido = (nfseOrig.Servico.Valores.IssRetido);
             }
-            a3.ResponsavelRetencaoSpecified = false;
-            a3.ItemListaServico = a2.ItemListaServico;
-            a3.CodigoCnaeSpecified = a2.CodigoCnaeSpecified;
-            a3.CodigoCnae = a2.CodigoCnae;
-            a3.CodigoTributacaoMunicipio = a2.CodigoTributacaoMunicipio;
-            a3.Discriminacao = a2.Discriminacao;
-            a3.CodigoMunicipio = a2.CodigoMunicipio;
+            servico.ResponsavelRetencaoSpecified = false;
+            servico.ItemListaServico = servicoOrig.ItemListaServico;
+            servico.CodigoCnaeSpecified = servicoOrig.CodigoCnaeSpecified;
+            servico.CodigoCnae = servicoOrig.CodigoCnae;
+            servico.CodigoTributacaoMunicipio = servicoOrig.CodigoTributacaoMunicipio;
+            servico.Discriminacao = servicoOrig.Discriminacao;
+            servico.CodigoMunicipio = servicoOrig.CodigoMunicipio;
 
 
-            a3.CodigoPais = "1058";
+            servico.CodigoPais = "1058";
 
             // This is the reverse of the mapping used when sending, but the round trip is not one
             // to one. ExigibilidadeISS 4 is sent as NaturezaOperacao 1 and comes back as 1. A
@@ -1501,24 +1501,24 @@ namespace plugins
             {
                 case 1:
                 case 2:
-                    a3.ExigibilidadeISS = 1;
+                    servico.ExigibilidadeISS = 1;
                     break;
                 case 3:
-                    a3.ExigibilidadeISS = 3;
+                    servico.ExigibilidadeISS = 3;
                     break;
                 case 4:
-                    a3.ExigibilidadeISS = 5;
+                    servico.ExigibilidadeISS = 5;
                     break;
                 case 5:
-                    a3.ExigibilidadeISS = 6;
+                    servico.ExigibilidadeISS = 6;
                     break;
                 case 6:
-                    a3.ExigibilidadeISS = 7;
+                    servico.ExigibilidadeISS = 7;
                     break;
             }
 
-            a3.MunicipioIncidenciaSpecified = false;
-            a3.NumeroProcesso = null;
+            servico.MunicipioIncidenciaSpecified = false;
+            servico.NumeroProcesso = null;
 
 
 
@@ -1526,62 +1526,62 @@ namespace plugins
 
             if (nfseOrig.PrestadorServico != null)
             {
-                a1.Prestador = new nfsetipos.tcIdentificacaoPrestador();
-                a1.Prestador.CpfCnpj = new nfsetipos.tcCpfCnpj();
-                a1.Prestador.CpfCnpj.ItemElementName = nfsetipos.ItemChoiceType.Cnpj;
-                a1.Prestador.CpfCnpj.Item = nfseOrig.PrestadorServico.IdentificacaoPrestador.Cnpj;
-                a1.Prestador.InscricaoMunicipal = nfseOrig.PrestadorServico.IdentificacaoPrestador.InscricaoMunicipal;
+                declaracao.Prestador = new nfsetipos.tcIdentificacaoPrestador();
+                declaracao.Prestador.CpfCnpj = new nfsetipos.tcCpfCnpj();
+                declaracao.Prestador.CpfCnpj.ItemElementName = nfsetipos.ItemChoiceType.Cnpj;
+                declaracao.Prestador.CpfCnpj.Item = nfseOrig.PrestadorServico.IdentificacaoPrestador.Cnpj;
+                declaracao.Prestador.InscricaoMunicipal = nfseOrig.PrestadorServico.IdentificacaoPrestador.InscricaoMunicipal;
             }
 
             if (nfseOrig.TomadorServico != null)
             {
-                a1.Tomador = new nfsetipos.tcDadosTomador();
+                declaracao.Tomador = new nfsetipos.tcDadosTomador();
                 if (nfseOrig.TomadorServico.IdentificacaoTomador != null)
                 {
-                    a1.Tomador.IdentificacaoTomador = new nfsetipos.tcIdentificacaoTomador();
-                    a1.Tomador.IdentificacaoTomador.CpfCnpj = new nfsetipos.tcCpfCnpj();
-                    a1.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = nfseOrig.TomadorServico.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_bhiss.ItemChoiceType.Cpf ? nfsetipos.ItemChoiceType.Cpf : nfsetipos.ItemChoiceType.Cnpj;
-                    a1.Tomador.IdentificacaoTomador.CpfCnpj.Item = nfseOrig.TomadorServico.IdentificacaoTomador.CpfCnpj.Item;
-                    a1.Tomador.IdentificacaoTomador.InscricaoMunicipal = nfseOrig.TomadorServico.IdentificacaoTomador.InscricaoMunicipal;
+                    declaracao.Tomador.IdentificacaoTomador = new nfsetipos.tcIdentificacaoTomador();
+                    declaracao.Tomador.IdentificacaoTomador.CpfCnpj = new nfsetipos.tcCpfCnpj();
+                    declaracao.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = nfseOrig.TomadorServico.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_bhiss.ItemChoiceType.Cpf ? nfsetipos.ItemChoiceType.Cpf : nfsetipos.ItemChoiceType.Cnpj;
+                    declaracao.Tomador.IdentificacaoTomador.CpfCnpj.Item = nfseOrig.TomadorServico.IdentificacaoTomador.CpfCnpj.Item;
+                    declaracao.Tomador.IdentificacaoTomador.InscricaoMunicipal = nfseOrig.TomadorServico.IdentificacaoTomador.InscricaoMunicipal;
                 }
-                a1.Tomador.RazaoSocial = nfseOrig.TomadorServico.RazaoSocial;
+                declaracao.Tomador.RazaoSocial = nfseOrig.TomadorServico.RazaoSocial;
                 if (nfseOrig.TomadorServico.Endereco != null)
                 {
-                    a1.Tomador.Endereco = new nfsetipos.tcEndereco();
-                    a1.Tomador.Endereco.Endereco = nfseOrig.TomadorServico.Endereco.Endereco;
-                    a1.Tomador.Endereco.Numero = nfseOrig.TomadorServico.Endereco.Numero;
-                    a1.Tomador.Endereco.Complemento = nfseOrig.TomadorServico.Endereco.Complemento;
-                    a1.Tomador.Endereco.Bairro = nfseOrig.TomadorServico.Endereco.Bairro;
-                    a1.Tomador.Endereco.CodigoMunicipioSpecified = nfseOrig.TomadorServico.Endereco.CodigoMunicipioSpecified;
-                    a1.Tomador.Endereco.CodigoMunicipio = nfseOrig.TomadorServico.Endereco.CodigoMunicipio;
-                    a1.Tomador.Endereco.Uf = nfseOrig.TomadorServico.Endereco.Uf;
-                    a1.Tomador.Endereco.CodigoPaisSpecified = false;
-                    a1.Tomador.Endereco.Cep = nfseOrig.TomadorServico.Endereco.Cep.ToString();
+                    declaracao.Tomador.Endereco = new nfsetipos.tcEndereco();
+                    declaracao.Tomador.Endereco.Endereco = nfseOrig.TomadorServico.Endereco.Endereco;
+                    declaracao.Tomador.Endereco.Numero = nfseOrig.TomadorServico.Endereco.Numero;
+                    declaracao.Tomador.Endereco.Complemento = nfseOrig.TomadorServico.Endereco.Complemento;
+                    declaracao.Tomador.Endereco.Bairro = nfseOrig.TomadorServico.Endereco.Bairro;
+                    declaracao.Tomador.Endereco.CodigoMunicipioSpecified = nfseOrig.TomadorServico.Endereco.CodigoMunicipioSpecified;
+                    declaracao.Tomador.Endereco.CodigoMunicipio = nfseOrig.TomadorServico.Endereco.CodigoMunicipio;
+                    declaracao.Tomador.Endereco.Uf = nfseOrig.TomadorServico.Endereco.Uf;
+                    declaracao.Tomador.Endereco.CodigoPaisSpecified = false;
+                    declaracao.Tomador.Endereco.Cep = nfseOrig.TomadorServico.Endereco.Cep.ToString();
                 }
                 if (nfseOrig.TomadorServico.Contato != null)
                 {
-                    a1.Tomador.Contato = new nfsetipos.tcContato();
-                    a1.Tomador.Contato.Email = nfseOrig.TomadorServico.Contato.Email;
-                    a1.Tomador.Contato.Telefone = nfseOrig.TomadorServico.Contato.Telefone;
+                    declaracao.Tomador.Contato = new nfsetipos.tcContato();
+                    declaracao.Tomador.Contato.Email = nfseOrig.TomadorServico.Contato.Email;
+                    declaracao.Tomador.Contato.Telefone = nfseOrig.TomadorServico.Contato.Telefone;
                 }
 
             }
             if (nfseOrig.IntermediarioServico != null)
             {
-                a1.Intermediario = new nfsetipos.tcDadosIntermediario();
-                a1.Intermediario.IdentificacaoIntermediario = new nfsetipos.tcIdentificacaoIntermediario();
-                a1.Intermediario.IdentificacaoIntermediario.CpfCnpj = new nfsetipos.tcCpfCnpj();
-                a1.Intermediario.IdentificacaoIntermediario.CpfCnpj.ItemElementName = (nfseOrig.IntermediarioServico.CpfCnpj.ItemElementName == nfse_bhiss.ItemChoiceType.Cpf ? nfsetipos.ItemChoiceType.Cpf : nfsetipos.ItemChoiceType.Cnpj);
-                a1.Intermediario.IdentificacaoIntermediario.CpfCnpj.Item = nfseOrig.IntermediarioServico.CpfCnpj.Item;
-                a1.Intermediario.IdentificacaoIntermediario.InscricaoMunicipal = nfseOrig.IntermediarioServico.InscricaoMunicipal;
+                declaracao.Intermediario = new nfsetipos.tcDadosIntermediario();
+                declaracao.Intermediario.IdentificacaoIntermediario = new nfsetipos.tcIdentificacaoIntermediario();
+                declaracao.Intermediario.IdentificacaoIntermediario.CpfCnpj = new nfsetipos.tcCpfCnpj();
+                declaracao.Intermediario.IdentificacaoIntermediario.CpfCnpj.ItemElementName = (nfseOrig.IntermediarioServico.CpfCnpj.ItemElementName == nfse_bhiss.ItemChoiceType.Cpf ? nfsetipos.ItemChoiceType.Cpf : nfsetipos.ItemChoiceType.Cnpj);
+                declaracao.Intermediario.IdentificacaoIntermediario.CpfCnpj.Item = nfseOrig.IntermediarioServico.CpfCnpj.Item;
+                declaracao.Intermediario.IdentificacaoIntermediario.InscricaoMunicipal = nfseOrig.IntermediarioServico.InscricaoMunicipal;
             }
 
 
 
-            a1.ConstrucaoCivil = null;
-            a1.RegimeEspecialTributacaoSpecified = false;
-            a1.OptanteSimplesNacional = nfseOrig.OptanteSimplesNacional;
-            a1.IncentivoFiscal = nfseOrig.IncentivadorCultural;
+            declaracao.ConstrucaoCivil = null;
+            declaracao.RegimeEspecialTributacaoSpecified = false;
+            declaracao.OptanteSimplesNacional = nfseOrig.OptanteSimplesNacional;
+            declaracao.IncentivoFiscal = nfseOrig.IncentivadorCultural;
         }
         /// <summary>
         /// Returns false only for the UF "EX"; every other value, null included, returns true.
