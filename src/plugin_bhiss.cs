@@ -140,10 +140,10 @@ namespace plugins
             // not return null, so the Count test below is what decides. Only the exact name
             // ListaMensagemRetorno matches, so a ListaMensagemRetornoLote reply goes on to
             // deserialization.
-            XmlNodeList xnlIdIntrato = xmld.GetElementsByTagName("ListaMensagemRetorno", "*");
-            if (xnlIdIntrato != null)
+            XmlNodeList xnlListaMensagemRetorno = xmld.GetElementsByTagName("ListaMensagemRetorno", "*");
+            if (xnlListaMensagemRetorno != null)
             {
-                if (xnlIdIntrato.Count > 0)  // se for > que 0, ocorreu algum erro no processamento!
+                if (xnlListaMensagemRetorno.Count > 0)  // se for > que 0, ocorreu algum erro no processamento!
                 {
                     XmlNodeList xnlMsgRetorno = xmld.GetElementsByTagName("MensagemRetorno", "*");
                     retorno = "";
@@ -280,11 +280,11 @@ namespace plugins
             l_stTexto.Seek(0, SeekOrigin.Begin);
             byte[] l_res = new byte[l_stTexto.Length];
             l_stTexto.Read(l_res, 0, (Int32)l_stTexto.Length);
-            String enviarLoteRpsEnvio = System.Text.Encoding.UTF8.GetString(l_res);
-            Log.WriteLine("ENVIO convertido\r\n" + enviarLoteRpsEnvio);
+            String xmlEnvio = System.Text.Encoding.UTF8.GetString(l_res);
+            Log.WriteLine("ENVIO convertido\r\n" + xmlEnvio);
 
             XmlDocument doc = new XmlDocument();
-            doc.LoadXml(enviarLoteRpsEnvio);
+            doc.LoadXml(xmlEnvio);
 
             ValidadorXml.ValidaXML(NAMESPACE, "nfse_bhiss.xsd", doc);
 
@@ -301,7 +301,7 @@ namespace plugins
             if (url.StartsWith("https"))
                 nfseWSService.ClientCertificates.Add(certificado);
             System.Net.ServicePointManager.Expect100Continue = false;
-            retorno = nfseWSService.ConsultarLoteRps(CABECALHO, enviarLoteRpsEnvio);
+            retorno = nfseWSService.ConsultarLoteRps(CABECALHO, xmlEnvio);
 
             Log.WriteLine("RESPOSTA\r\n" + retorno);
             // Kept so it can be stored with GravaXmlPrefeituraConsulta once conversion has set
@@ -349,11 +349,11 @@ namespace plugins
             l_stTexto.Seek(0, SeekOrigin.Begin);
             byte[] l_res = new byte[l_stTexto.Length];
             l_stTexto.Read(l_res, 0, (Int32)l_stTexto.Length);
-            String enviarLoteRpsEnvio = System.Text.Encoding.UTF8.GetString(l_res);
-            Log.WriteLine("ENVIO convertido\r\n" + enviarLoteRpsEnvio);
+            String xmlEnvio = System.Text.Encoding.UTF8.GetString(l_res);
+            Log.WriteLine("ENVIO convertido\r\n" + xmlEnvio);
 
             XmlDocument doc = new XmlDocument();
-            doc.LoadXml(enviarLoteRpsEnvio);
+            doc.LoadXml(xmlEnvio);
 
             ValidadorXml.ValidaXML(NAMESPACE, "nfse_bhiss.xsd", doc);
 
@@ -368,7 +368,7 @@ namespace plugins
             if (url.StartsWith("https"))
                 nfseWSService.ClientCertificates.Add(certificado);
             System.Net.ServicePointManager.Expect100Continue = false;
-            retorno = nfseWSService.ConsultarNfsePorRps(CABECALHO, enviarLoteRpsEnvio);
+            retorno = nfseWSService.ConsultarNfsePorRps(CABECALHO, xmlEnvio);
             Log.WriteLine("RESPOSTA\r\n" + retorno);
             gsXmlPrefeitura = retorno;
             gsNumeroNota = "";
@@ -410,11 +410,11 @@ namespace plugins
             l_stTexto.Seek(0, SeekOrigin.Begin);
             byte[] l_res = new byte[l_stTexto.Length];
             l_stTexto.Read(l_res, 0, (Int32)l_stTexto.Length);
-            String enviarLoteRpsEnvio = System.Text.Encoding.UTF8.GetString(l_res);
-            Log.WriteLine("ENVIO convertido\r\n" + enviarLoteRpsEnvio);
+            String xmlEnvio = System.Text.Encoding.UTF8.GetString(l_res);
+            Log.WriteLine("ENVIO convertido\r\n" + xmlEnvio);
 
             XmlDocument doc = new XmlDocument();
-            doc.LoadXml(enviarLoteRpsEnvio);
+            doc.LoadXml(xmlEnvio);
 
             ValidadorXml.ValidaXML(NAMESPACE, "nfse_bhiss.xsd", doc);
 
@@ -429,7 +429,7 @@ namespace plugins
             if (url.StartsWith("https"))
                 nfseWSService.ClientCertificates.Add(certificado);
             System.Net.ServicePointManager.Expect100Continue = false;
-            retorno = nfseWSService.ConsultarNfse(CABECALHO, enviarLoteRpsEnvio);
+            retorno = nfseWSService.ConsultarNfse(CABECALHO, xmlEnvio);
             Log.WriteLine("RESPOSTA\r\n" + retorno);
             gsXmlPrefeitura = retorno;
             gsNumeroNota = "";
@@ -441,11 +441,11 @@ namespace plugins
             l_xmlSerializer = new XmlSerializer(typeof(nfse_bhiss.ConsultarNfseResposta));
             nfse_bhiss.ConsultarNfseResposta consultarNfseResposta = (nfse_bhiss.ConsultarNfseResposta)l_xmlSerializer.Deserialize(l_stTexto);
 
-            nfsetipos.ConsultarNfseFaixaResposta BeltaroConsultarNfseRpsResposta = ConverteConsultarNfseResposta(consultarNfseResposta);
+            nfsetipos.ConsultarNfseFaixaResposta BeltaroConsultarNfseResposta = ConverteConsultarNfseResposta(consultarNfseResposta);
 
             l_stTexto = new MemoryStream(512000);
             l_xmlSerializer = new XmlSerializer(typeof(nfsetipos.ConsultarNfseFaixaResposta));
-            l_xmlSerializer.Serialize(l_stTexto, BeltaroConsultarNfseRpsResposta);
+            l_xmlSerializer.Serialize(l_stTexto, BeltaroConsultarNfseResposta);
             l_stTexto.Seek(0, SeekOrigin.Begin);
             l_res = new byte[l_stTexto.Length];
             l_stTexto.Read(l_res, 0, (Int32)l_stTexto.Length);
@@ -473,26 +473,26 @@ namespace plugins
             l_stTexto.Seek(0, SeekOrigin.Begin);
             byte[] l_res = new byte[l_stTexto.Length];
             l_stTexto.Read(l_res, 0, (Int32)l_stTexto.Length);
-            String enviarLoteRpsEnvio = System.Text.Encoding.UTF8.GetString(l_res);
+            String xmlEnvio = System.Text.Encoding.UTF8.GetString(l_res);
             // Removes the xsi and xsd namespace declarations that XmlSerializer writes on the
             // root. It runs before the text is loaded and signed, so the signed document never
             // contains them. The match is on the exact attribute text and order the serializer
             // produces; any other form is left as it is.
-            enviarLoteRpsEnvio = enviarLoteRpsEnvio.Replace(" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"", "");
+            xmlEnvio = xmlEnvio.Replace(" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"", "");
 
-            Log.WriteLine("ENVIO convertido\r\n" + enviarLoteRpsEnvio);
+            Log.WriteLine("ENVIO convertido\r\n" + xmlEnvio);
 
             XmlDocument doc = new XmlDocument();
-            doc.LoadXml(enviarLoteRpsEnvio);
+            doc.LoadXml(xmlEnvio);
 
             if (certificado != null)
             {
                 AssinadorXml.AssinaXML(certificado, "InfPedidoCancelamento", "Id", null, ref doc);
                 // Without a certificate, the text sent is the unsigned one with the namespace
                 // declarations removed.
-                enviarLoteRpsEnvio = doc.OuterXml;
+                xmlEnvio = doc.OuterXml;
             }
-            Log.WriteLine("ENVIO assinado\r\n" + enviarLoteRpsEnvio);
+            Log.WriteLine("ENVIO assinado\r\n" + xmlEnvio);
 
             ValidadorXml.ValidaXML(NAMESPACE, "nfse_bhiss.xsd", doc);
 
@@ -508,7 +508,7 @@ namespace plugins
                 nfseWSService.ClientCertificates.Add(certificado);
             System.Net.ServicePointManager.Expect100Continue = false;
 
-            retorno = nfseWSService.CancelarNfse(CABECALHO, enviarLoteRpsEnvio);
+            retorno = nfseWSService.CancelarNfse(CABECALHO, xmlEnvio);
             Log.WriteLine("RESPOSTA\r\n" + retorno);
             gsXmlPrefeitura = retorno;
             gsNumeroNota = "";
